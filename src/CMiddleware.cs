@@ -14,9 +14,15 @@ namespace RENVOTIX
 
         public Func<CMiddlewareModel<T>, Task<short>> Controller { get; }
 
+        public CMiddleware(ushort wMiddlewareID, Func<CMiddlewareModel<T>, Task<short>> cbController)
+        {
+            this.m_wMiddlewareID = wMiddlewareID;
+            this.Controller = cbController;
+        }
+
         public CMiddlewareModel NewModel()
         {
-            return new CMiddlewareModel<T>(new T());
+            return new CMiddlewareModel<T>(new T()) { MiddlewareID = this.m_wMiddlewareID };
         }
 
         public Func<CMiddlewareModel, Task<short>> GetController()

@@ -9,6 +9,13 @@ namespace RENVOTIX
     {
         public ushort MiddlewareID { get; }
         public short ErrorCode { get; }
+
+        internal CMiddlewareException(ushort wMiddlewareID, short eErrorCode)
+        {
+            this.MiddlewareID = wMiddlewareID;
+            this.ErrorCode = eErrorCode;
+        }
+
         /// <summary>
         /// The message is built from the middleware id and error code only.
         /// </summary>

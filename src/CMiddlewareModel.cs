@@ -17,6 +17,49 @@ namespace RENVOTIX
         public ulong SessionID { get; internal set; }
 
         /// <summary>
+        /// The controller's result, which _Execute records.
+        /// </summary>
+        private short m_eErrorCode;
+
+        /// <summary>
+        /// A model whose controller did not let the call continue; it is not handed on.
+        /// </summary>
+        internal bool IsBreak => this.m_eErrorCode != 0;
+
+        internal void _Init(ushort wProtocolID, ulong qwRpcArgUID, IPEndPoint oRemote, ulong qwSessionID)
+        {
+            this.ProtocolID = wProtocolID;
+            this.RpcArgUID = qwRpcArgUID;
+            this.Remote = oRemote;
+            this.SessionID = qwSessionID;
+        }
+
+        internal void _Execute(short eErrorCode)
+        {
+            this.m_eErrorCode = eErrorCode;
+        }
+
+        /// <summary>
+        /// The recorded result is final, so the check always succeeds; the reason is 1 when the
+        /// result is eExpected and 0 otherwise.
+        /// </summary>
+        internal bool _CheckErrorCode(short eExpected, out ulong qwReason)
+        {
+            qwReason = this.m_eErrorCode == eExpected ? 1UL : 0UL;
+            return true;
+        }
+
+        internal void _Marshal(COctStream os)
+        {
+            this.MarshalTo(os);
+        }
+
+        internal void _Unmarshal(COctStream os)
+        {
+            this.UnmarshalFrom(os);
+        }
+
+        /// <summary>
         /// A destination that is not a CMiddlewareModel is left unchanged.
         /// </summary>
         public virtual void CloneTo(IOctData oDestination)

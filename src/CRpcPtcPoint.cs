@@ -37,25 +37,51 @@ namespace RENVOTIX
 
 		public CProtocolPoint ProtocolPoint { get; private set; }
 
+		internal CRpcPtcPoint( CProtocolPoint oProtocolPoint )
+		{
+			ProtocolPoint = oProtocolPoint;
+			ProtocolPoint.OnContext = _HandleProtocolContext;
+		}
+
 		/// <summary>
 		/// Every path either hands the context to a registered handler or returns it, so a context
-		/// without a protocol ID or handler is never leaked.
+		/// without a protocol ID or handler is never leaked. The middleware section is read and
+		/// run first; a refusal is answered with the middleware's ID and error code, and a section
+		/// that cannot be read is returned unanswered.
 		/// </summary>
-		private void _HandleProtocolContext( CProtocolContext oContext )
+		private async void _HandleProtocolContext( CProtocolContext oContext )
 		{
-			if( !_TryGetProtocolIDFromContext( oContext ,out var wProtocolID ) )
+			try
 			{
-				oContext.Return();
-				return ;
-			}
+				var oModels = new Dictionary<ushort ,CMiddlewareModel>();
+				_UnmarshalMiddlewareModel( oContext.Stream ,oModels );
+				if( !_TryGetProtocolIDFromContext( oContext ,out var wProtocolID ) )
+				{
+					oContext.Return();
+					return ;
+				}
 
-			var cbOnRpcCall = m_oRpcCallback.At( wProtocolID );
-			if( cbOnRpcCall == null )
-			{
-				oContext.Return();
-				return ;
+				var cbOnRpcCall = m_oRpcCallback.At( wProtocolID );
+				if( cbOnRpcCall == null )
+				{
+					oContext.Return();
+					return ;
+				}
+				await _HandleMiddleware( oContext ,wProtocolID ,oModels );
+				cbOnRpcCall( oContext );
 			}
-			cbOnRpcCall( oContext );
+			catch( Exception e )
+			{
+				if( e is CMiddlewareException oError )
+				{
+					oContext.Answer( os =>
+					{
+						os.Writer.Write( oError.MiddlewareID );
+						os.Writer.Write( oError.ErrorCode );
+					} );
+				}
+				oContext.Return();
+			}
 		}
 
 		private bool _TryGetProtocolIDFromContext( CProtocolContext oContext ,out ushort wProtocolID )
@@ -119,10 +145,14 @@ namespace RENVOTIX
 				} ,dwTimeoutMilliSec );
 				var os = oRet.Reader;
 				var oRetData = new TRet();
-				// A nonzero middleware error code leaves oRetData as a freshly constructed TRet,
-				// because the body is then not read.
+				// A nonzero middleware error code is the receiver's refusal: the body is then not
+				// read, and the code is raised with its middleware ID.
 				UnmarshalRpcRet( os ,out var wMiddlewareID ,out var wMiddlewareErrorCode ,oRetData );
-				return new CRpcRet<TRet>( new SRpcRawRet( os.GetBuffer() ,os.Offset,os.Length) ,oRetData );
+				if( wMiddlewareErrorCode != 0 )
+				{
+					throw new CMiddlewareException( wMiddlewareID ,wMiddlewareErrorCode );
+				}
+				return new CRpcRet<TRet>( new SRpcRawRet( os.GetBuffer() ,0 ,os.Length) ,oRetData );
 			}
 			finally
 			{
@@ -191,7 +221,7 @@ namespace RENVOTIX
 				var cbController = oMiddleware.GetController();
 				oModel._Init( wProtocolID ,qwRpcArgUID ,oRemote ,qwSessionID );
 				var eErrorCode = await cbController( oModel );
-				oModel._Execute();
+				oModel._Execute( eErrorCode );
 				if( eErrorCode == 0 )
 				{
 					continue;
@@ -204,7 +234,7 @@ namespace RENVOTIX
 					{
 						if( qwReason != 1 )
 						{
-							throw new InvalidOperationException( $"返回值错误, 返回:{qwReason}" );
+							throw new CMiddlewareException( wMiddlewareID ,eErrorCode );
 						}
 						break;
 					}
@@ -384,7 +414,7 @@ namespace RENVOTIX
 				return false;
 			}
 
-			var oMiddleware = new CRpcPtcMiddleware<T>( cbController );
+			var oMiddleware = new CMiddleware<T>( wMiddlewareID ,cbController );
 			m_oMiddlewares[wMiddlewareID] = oMiddleware;
 			return true;
 		}

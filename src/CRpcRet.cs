@@ -10,5 +10,11 @@ namespace RENVOTIX
 		public SRpcRawRet RawRet { get; }
 
 		public T Ret => m_oRet;
+
+		internal CRpcRet( SRpcRawRet sRawRet ,T oRet )
+		{
+			RawRet = sRawRet;
+			m_oRet = oRet;
+		}
 	} 
 }
