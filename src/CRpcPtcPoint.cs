@@ -167,8 +167,8 @@ namespace RENVOTIX
 			m_oRpcCallback[(int)wProtocolID] = _HandleRpc;
 			m_oLocalRpcCallback[(int)wProtocolID] = _HandleLocalRpc;
 
-			// async void: exceptions here are not observed by any caller, and the context is
-			// returned even if parsing or the handler throws.
+			// async void: exceptions here are not observed by any caller (the call goes unanswered),
+			// and the context is returned even if parsing or the handler throws.
 			async void _HandleRpc( CProtocolContext oContext )
 			{
 				try
@@ -179,6 +179,9 @@ namespace RENVOTIX
 					CMarshal.Unmarshal( os ,out TArg oArg );
 					var oRpcContext = new CRpcPtcContext<TArg>( this ,oContext.Remote.ChannelID ,oArgRawRequest ,oArg ,oModels ,oContext );
 					cbOnRpcRecv( oRpcContext );
+				}
+				catch
+				{
 				}
 				finally
 				{

@@ -89,13 +89,14 @@ public class RpcTests
 	}
 
 	[Fact]
-	public async Task UnregisteredProtocol_TimesOut_AndPeerGoesOn()
+	public async Task UnansweredCalls_TimeOut_AndPeerGoesOn()
 	{
 		using var a = await _Point();
 		using var b = await _Point();
-		_Doubler( b );
+		b.RegisterRpcRecv<CNumber>( 1 ,c => c.Reply( new CNumber { Value = (short)(100 / c.Request.Value) } ) );
 		await Assert.ThrowsAsync<TimeoutException>( () => a.CallRpc<CNumber>( _To( b ) ,new CNumber { ProtocolID = 9 } ,300 ) );
-		Assert.Equal( 2 ,(await a.CallRpc<CNumber>( _To( b ) ,new CNumber { Value = 1 } ,2000 )).Ret.Value );
+		await Assert.ThrowsAsync<TimeoutException>( () => a.CallRpc<CNumber>( _To( b ) ,new CNumber { Value = 0 } ,300 ) );
+		Assert.Equal( 50 ,(await a.CallRpc<CNumber>( _To( b ) ,new CNumber { Value = 2 } ,2000 )).Ret.Value );
 	}
 
 	[Fact]
