@@ -61,7 +61,7 @@ namespace RENVOTIX
 		{
 			if( m_wSerial != 0 )
 			{
-				_ = m_oPoint.Send( Remote ,CMarshal.MarshalProtocol( (ushort)(m_wSerial | 0x8000) ,cbMarshal ) );
+				_ = m_oPoint.Send( Remote ,CMarshal.MarshalProtocol( (ushort)(m_wSerial | CProtocolPoint.ANSWER) ,cbMarshal ) );
 			}
 		}
 	}

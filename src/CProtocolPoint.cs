@@ -52,7 +52,7 @@ namespace RENVOTIX
 	/// </summary>
 	public class CProtocolPoint : IDisposable
 	{
-		private const ushort ANSWER = 0x8000;
+		internal const ushort ANSWER = 0x8000;
 
 		private static long s_qwLastSessionID;
 
