@@ -129,7 +129,7 @@ namespace RENVOTIX
 			}
 			else
 			{
-				var oArg = (TRet)await _HandleLocalRpc( sEndPoint ,oRpcArg ,oModels );
+				var oArg = (TRet)await _HandleLocalRpc( sEndPoint ,oRpcArg ,oModels ).WaitAsync( TimeSpan.FromMilliseconds( dwTimeoutMilliSec ) );
 				return new CRpcRet<TRet>(new SRpcRawRet() ,oArg);
 			}
 		}

@@ -88,11 +88,13 @@ public class RpcTests
 		Assert.Equal( 2 ,cbCalls() );
 	}
 
-	[Fact]
+	[Fact( Timeout = 10000 )]
 	public async Task UnansweredCalls_TimeOut_AndPeerGoesOn()
 	{
 		using var a = await _Point();
 		using var b = await _Point();
+		a.RegisterRpcRecv<CNumber>( 1 ,c => { } );
+		await Assert.ThrowsAsync<TimeoutException>( () => a.CallRpc<CNumber>( s_sLocal ,new CNumber() ,300 ) );
 		b.RegisterRpcRecv<CNumber>( 1 ,c => c.Reply( new CNumber { Value = (short)(100 / c.Request.Value) } ) );
 		await Assert.ThrowsAsync<TimeoutException>( () => a.CallRpc<CNumber>( _To( b ) ,new CNumber { ProtocolID = 9 } ,300 ) );
 		await Assert.ThrowsAsync<TimeoutException>( () => a.CallRpc<CNumber>( _To( b ) ,new CNumber { Value = 0 } ,300 ) );
