@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace RENVOTIX
 {
@@ -35,7 +36,7 @@ namespace RENVOTIX
 				return null;
 			}
 			Stream.Reader.Read( out ushort wProtocolID );
-			Stream.Reader.Seek( Stream.Offset - 2 ,0 );
+			Stream.Reader.Seek( Stream.Offset - 2 ,SeekOrigin.Begin );
 			return wProtocolID;
 		}
 
@@ -46,7 +47,7 @@ namespace RENVOTIX
 		{
 			Stream.Dispose();
 			Stream = oStream;
-			Stream.Reader.Seek( 0 ,0 );
+			Stream.Reader.Seek( 0 ,SeekOrigin.Begin );
 		}
 
 		public void Return()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -102,7 +103,7 @@ namespace RENVOTIX
 		/// </summary>
 		public Task SendRpc( SProtocolEndPoint sEndPoint ,IRpcArg oRpcArg ,params CMiddlewareModel[] oModels )
 		{
-			return sEndPoint.HasRemote() ? ProtocolPoint.Send( sEndPoint ,CMarshal.MarshalProtocol( (ushort)0 ,m =>
+			return sEndPoint.HasRemote() ? ProtocolPoint.Send( sEndPoint ,CMarshal.MarshalProtocol( 0 ,m =>
 			{
 				_MarshalMiddlewareModel( m ,oModels );
 				_MarshalRpcArg( m ,oRpcArg );
@@ -164,8 +165,8 @@ namespace RENVOTIX
 		{
 			// Registering the same protocol ID again replaces both the remote and the local
 			// handler.
-			m_oRpcCallback[(int)wProtocolID] = _HandleRpc;
-			m_oLocalRpcCallback[(int)wProtocolID] = _HandleLocalRpc;
+			m_oRpcCallback[wProtocolID] = _HandleRpc;
+			m_oLocalRpcCallback[wProtocolID] = _HandleLocalRpc;
 
 			// async void: exceptions here are not observed by any caller (the call goes unanswered),
 			// and the context is returned even if parsing or the handler throws.
@@ -197,8 +198,7 @@ namespace RENVOTIX
 				var (ret ,oModels) = await _HandleLocalMiddleware( wRemoteChannel ,(TArg)oArg ,oMiddlewareModels );
 				var oRpcContext = new CRpcPtcContext<TArg>( this ,wRemoteChannel ,new SRpcRawRequest() ,ret ,oModels ,null );
 				cbOnRpcRecv( oRpcContext );
-				var oRet = await oRpcContext;
-				return oRet;
+				return await oRpcContext;
 			}
 		}
 
@@ -297,7 +297,7 @@ namespace RENVOTIX
 
 				// Serialising and reading back gives the local models the same unmarshalled form
 				// as models arriving from a remote peer.
-				oStream.Reader.Seek( 0 ,0 );
+				oStream.Reader.Seek( 0 ,SeekOrigin.Begin );
 				var oModelDict = new Dictionary<ushort ,CMiddlewareModel>();
 				UnmarshalRpcArg( oStream ,out var wProtocolID ,oModelDict ,out _ );
 
@@ -306,12 +306,12 @@ namespace RENVOTIX
 
 				// The stream is rewritten from the start with the models that were not broken,
 				// then read again to rebuild both the models and the argument.
-				oStream.Writer.Seek( 0 ,0 );
+				oStream.Writer.Seek( 0 ,SeekOrigin.Begin );
 
 				_MarshalMiddlewareModel( oStream ,oModelDict.Values.ToArray() );
 				_MarshalRpcArg( oStream ,oRpcArg );
 
-				oStream.Reader.Seek( 0 ,0 );
+				oStream.Reader.Seek( 0 ,SeekOrigin.Begin );
 
 				oModelDict = new Dictionary<ushort ,CMiddlewareModel>();
 				UnmarshalRpcArg( oStream ,out _ ,oModelDict ,out _ );

@@ -14,11 +14,10 @@ namespace RENVOTIX
 
 		public static CService<CRpcPtcServiceFrontend> Run( CService<CProtocolServiceFrontend> oProtocolService )
 		{
-			var oPtc = CService.Run<CRpcPtcServiceFrontend>( oService => new CRpcPtcServiceFrontend()
+			return CService.Run<CRpcPtcServiceFrontend>( oService => new CRpcPtcServiceFrontend()
 			{
 				ProtocolServiceFrontend = oProtocolService.FrontEnd,
 			} );
-			return oPtc;
 		}
 
 		protected override void _Awake()
