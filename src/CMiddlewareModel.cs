@@ -64,14 +64,14 @@ namespace RENVOTIX
         /// </summary>
         public virtual void CloneTo(IOctData oDestination)
         {
-            if (oDestination is CMiddlewareModel z)
+            if (oDestination is CMiddlewareModel oModel)
             {
-                z.Local = this.Local;
-                z.Remote = this.Remote;
-                z.RpcArgUID = this.RpcArgUID;
-                z.ProtocolID = this.ProtocolID;
-                z.MiddlewareID = this.MiddlewareID;
-                z.SessionID = this.SessionID;
+                oModel.Local = this.Local;
+                oModel.Remote = this.Remote;
+                oModel.RpcArgUID = this.RpcArgUID;
+                oModel.ProtocolID = this.ProtocolID;
+                oModel.MiddlewareID = this.MiddlewareID;
+                oModel.SessionID = this.SessionID;
             }
         }
 
@@ -109,9 +109,9 @@ namespace RENVOTIX
         {
             // The new model shares the same Data instance, so changes to Data show through both
             // copies; only the routing fields are copied.
-            CMiddlewareModel<T> r = new CMiddlewareModel<T>(this.Data);
-            this.CloneTo(r);
-            return r;
+            CMiddlewareModel<T> oClone = new CMiddlewareModel<T>(this.Data);
+            this.CloneTo(oClone);
+            return oClone;
         }
 
         /// <summary>
@@ -120,9 +120,9 @@ namespace RENVOTIX
         /// </summary>
         public override void CloneTo(IOctData oDestination)
         {
-            if (oDestination is CMiddlewareModel<T> z)
+            if (oDestination is CMiddlewareModel<T> oModel)
             {
-                base.CloneTo(z);
+                base.CloneTo(oModel);
             }
             else
             {

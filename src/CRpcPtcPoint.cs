@@ -130,8 +130,8 @@ namespace RENVOTIX
 			}
 			else
 			{
-				var oArg = (TRet)await _HandleLocalRpc( sEndPoint ,oRpcArg ,oModels ).WaitAsync( TimeSpan.FromMilliseconds( dwTimeoutMilliSec ) );
-				return new CRpcRet<TRet>(new SRpcRawRet() ,oArg);
+				var oRet = (TRet)await _HandleLocalRpc( sEndPoint ,oRpcArg ,oModels ).WaitAsync( TimeSpan.FromMilliseconds( dwTimeoutMilliSec ) );
+				return new CRpcRet<TRet>(new SRpcRawRet() ,oRet);
 			}
 		}
 
@@ -195,8 +195,8 @@ namespace RENVOTIX
 				// Yields first so that the local handler never runs synchronously inside the
 				// caller's SendRpc or CallRpc.
 				await Task.Yield();
-				var (ret ,oModels) = await _HandleLocalMiddleware( wRemoteChannel ,(TArg)oArg ,oMiddlewareModels );
-				var oRpcContext = new CRpcPtcContext<TArg>( this ,wRemoteChannel ,new SRpcRawRequest() ,ret ,oModels ,null );
+				var (oRequest ,oModels) = await _HandleLocalMiddleware( wRemoteChannel ,(TArg)oArg ,oMiddlewareModels );
+				var oRpcContext = new CRpcPtcContext<TArg>( this ,wRemoteChannel ,new SRpcRawRequest() ,oRequest ,oModels ,null );
 				cbOnRpcRecv( oRpcContext );
 				return await oRpcContext;
 			}
@@ -270,7 +270,7 @@ namespace RENVOTIX
 		}
 
 #nullable enable
-		private (ushort wProtocolID, SRpcRawRequest SrpcRawRequest, Dictionary<ushort, CMiddlewareModel> oMiddlewareModels) 
+		private (ushort wProtocolID, SRpcRawRequest sRawRequest, Dictionary<ushort, CMiddlewareModel> oMiddlewareModels) 
 			_ParseMiddleware( CProtocolContext oContext )
 		{
 			var oStream = oContext.Stream;
