@@ -1,4 +1,3 @@
-using RENVOTIX;
 using System;
 using System.Net;
 
